@@ -8,6 +8,7 @@ public class NativeHostTests{
  static (int code,JsonNode line) Run(params string[] args){using var p=Start(args);var o=p.StandardOutput.ReadToEnd();p.WaitForExit();return(p.ExitCode,JsonNode.Parse(o.Split('\n')[0]));}
  static JsonNode Identity(int pid)=>Run("identity",pid.ToString()).line;
  static string[] Named(Process p){var i=Identity(p.Id);return[p.Id.ToString(),(string)i["start"],(string)i["path"]];}
+ static void Prints(int code,string json,(int code,JsonNode line) r)=>Assert.Equal((code,json),(r.code,r.line.ToJsonString()));
  static void Fails(string reason,(int code,JsonNode line) r){Assert.Equal(1,r.code);Assert.Equal("error",(string)r.line["type"]);Assert.Equal(reason,(string)r.line["reason"]);}
  [Fact]public void UsageErrorsAreArgInvalid(){string pipe="--pipe=shougong-land-"+Guid.NewGuid().ToString("N"),pid="--parent-pid=1",start="--parent-start=1",path="--parent-path=/bin/sh";
   foreach(var args in new[]{[],["kill","1"],["serve",pipe,pid,start],["serve",pipe,pipe,pid,start],new[]{"serve","--pipe=shougong-land-x",pid,start,path}})Fails("ARG_INVALID",Run(args));}
@@ -15,8 +16,8 @@ public class NativeHostTests{
   Assert.InRange(DateTime.FromFileTimeUtc(long.Parse((string)i["start"])),DateTime.UtcNow.AddMinutes(-1),DateTime.UtcNow);Assert.Equal((string)i["start"],(string)Identity(s.Id)["start"]);}finally{s.Kill();}
   Fails("NATIVE_ADAPTER_FAILED",Run("identity","999999999"));}
  [Fact]public void FocusAndCloseWindow(){using var x=Process.Start("xclock");using var s=Process.Start("sleep","30");try{var n=Named(x);var r=Run(["focus",..n]);for(int i=0;i<50&&r.code!=0;i++){Thread.Sleep(100);r=Run(["focus",..n]);}
-  Assert.Equal((0,"{\"ok\":true,\"count\":1}"),(r.code,r.line.ToJsonString()));r=Run(["close-window",..n]);Assert.Equal((0,"{\"ok\":true,\"count\":1}"),(r.code,r.line.ToJsonString()));Assert.True(x.WaitForExit(5000));
-  n=Named(s);r=Run(["focus",..n]);Assert.Equal((2,"{\"ok\":false,\"count\":0}"),(r.code,r.line.ToJsonString()));Fails("PROCESS_IDENTITY_FAILED",Run("focus",n[0],"1",n[2]));}finally{s.Kill();if(!x.HasExited)x.Kill();}}
+  Prints(0,"{\"ok\":true,\"count\":1}",r);Prints(0,"{\"ok\":true,\"count\":1}",Run(["close-window",..n]));Assert.True(x.WaitForExit(5000));
+  n=Named(s);Prints(2,"{\"ok\":false,\"count\":0}",Run(["focus",..n]));Fails("PROCESS_IDENTITY_FAILED",Run("focus",n[0],"1",n[2]));}finally{s.Kill();if(!x.HasExited)x.Kill();}}
  [Fact]public void ServeChecksItsParent(){int me=Environment.ProcessId;var i=Identity(me);string pipe="--pipe=shougong-land-"+Guid.NewGuid().ToString("N");
   using(var p=Start("serve",pipe,"--parent-pid="+me,"--parent-start="+i["start"],"--parent-path="+i["path"])){var ready=JsonNode.Parse(p.StandardOutput.ReadLine());p.StandardInput.Close();Assert.True(p.WaitForExit(10000));
    Assert.Equal("ready",(string)ready["type"]);Assert.Equal(me,(int)ready["parent"]["pid"]);Assert.Equal(me,(int)ready["process"]["parentPid"]);}
