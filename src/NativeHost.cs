@@ -50,10 +50,11 @@ public class NativeHost{
  static Dictionary<string,object> Identity(Process p){return new Dictionary<string,object>{{"pid",p.Id},{"start",Creation(p)},{"path",Image(p)},{"parentPid",Parent(p)}};}
  static void Emit(object o){lock(outputLock){Console.Out.WriteLine(json.Serialize(o));Console.Out.Flush();}}
  /// <summary>
- /// Only the first call has an effect, so the first reason reported wins. Setting rootReady
+ /// Only the first call has an effect, so the first reason reported wins. ended is set only once
+ /// the closed line is out, so that Main cannot return before it. Setting rootReady
  /// releases a receiver still waiting for "expect".
  /// </summary>
- static void Fail(string reason){if(ended)return;ended=true;try{if(pipe!=null)pipe.Dispose();}catch{}Emit(new{type="closed",reason=reason});rootReady.Set();}
+ static void Fail(string reason){lock(outputLock){if(ended)return;try{if(pipe!=null)pipe.Dispose();}catch{}Emit(new{type="closed",reason=reason});ended=true;}rootReady.Set();}
  /// <summary>
  /// The image path is compared case-insensitively after both sides are made absolute.
  /// </summary>

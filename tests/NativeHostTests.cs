@@ -19,8 +19,9 @@ public class NativeHostTests{
   Prints(0,"{\"ok\":true,\"count\":1}",r);Prints(0,"{\"ok\":true,\"count\":1}",Run(["close-window",..n]));Assert.True(x.WaitForExit(5000));
   n=Named(s);Prints(2,"{\"ok\":false,\"count\":0}",Run(["focus",..n]));Fails("PROCESS_IDENTITY_FAILED",Run("focus",n[0],"1",n[2]));}finally{s.Kill();if(!x.HasExited)x.Kill();}}
  [Fact]public void ServeChecksItsParent(){int me=Environment.ProcessId;var i=Identity(me);string pipe="--pipe=shougong-land-"+Guid.NewGuid().ToString("N");
-  using(var p=Start("serve",pipe,"--parent-pid="+me,"--parent-start="+i["start"],"--parent-path="+i["path"])){var ready=JsonNode.Parse(p.StandardOutput.ReadLine());p.StandardInput.Close();Assert.True(p.WaitForExit(10000));
-   Assert.Equal("ready",(string)ready["type"]);Assert.Equal(me,(int)ready["parent"]["pid"]);Assert.Equal(me,(int)ready["process"]["parentPid"]);}
+  // A closed standard input races the receiver's failure under Mono: exactly one closed line must come out, before the exit.
+  for(int k=0;k<10;k++)using(var p=Start("serve","--pipe=shougong-land-"+Guid.NewGuid().ToString("N"),"--parent-pid="+me,"--parent-start="+i["start"],"--parent-path="+i["path"])){p.StandardInput.Close();var o=p.StandardOutput.ReadToEnd().Split('\n',StringSplitOptions.RemoveEmptyEntries).Select(l=>JsonNode.Parse(l)).ToArray();Assert.True(p.WaitForExit(10000));
+   Assert.Equal(["ready","closed"],o.Select(l=>(string)l["type"]));Assert.Equal(me,(int)o[0]["parent"]["pid"]);Assert.Equal(me,(int)o[0]["process"]["parentPid"]);}
   Fails("PROCESS_IDENTITY_FAILED",Run("serve",pipe,"--parent-pid="+me,"--parent-start=1","--parent-path="+i["path"]));
   using var s=Process.Start("sleep","30");try{var n=Named(s);Fails("PROCESS_IDENTITY_FAILED",Run("serve",pipe,"--parent-pid="+n[0],"--parent-start="+n[1],"--parent-path="+n[2]));}finally{s.Kill();}}
 }
