@@ -17,7 +17,7 @@ public class NativeHost{
  [DllImport("kernel32.dll")]static extern IntPtr LocalFree(IntPtr p);
  [DllImport("kernel32.dll",SetLastError=true)]static extern bool GetNamedPipeClientProcessId(SafePipeHandle handle,out uint pid);
  [DllImport("kernel32.dll",SetLastError=true)]static extern bool GetNamedPipeServerProcessId(SafePipeHandle handle,out uint pid);
- [DllImport("kernel32.dll",SetLastError=true)]static extern bool GetProcessTimes(IntPtr p,out FT a,out FT b,out FT c,out FT d);
+ [DllImport("kernel32.dll",SetLastError=true)]static extern bool GetProcessTimes(IntPtr p,out FT creation,out FT exit,out FT kernel,out FT user);
  [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)]static extern bool QueryFullProcessImageName(IntPtr p,int flags,StringBuilder name,ref int size);
  [DllImport("ntdll.dll")]static extern int NtQueryInformationProcess(IntPtr p,int cls,ref PBI info,int size,out int read);
  delegate bool EnumProc(IntPtr window,IntPtr arg);
@@ -77,7 +77,7 @@ public class NativeHost{
  /// ShowWindow 9 restores a minimized window before focusing it. Any mode other than "focus" posts
  /// 0x10, a close request. Only visible windows count, and exit code 2 means none was found.
  /// </summary>
- static int Window(string mode,string[] args){Process p=Process.GetProcessById(int.Parse(args[1]));Check(p,args[2],args[3]);int count=0;EnumWindows(delegate(IntPtr h,IntPtr value){uint pid;GetWindowThreadProcessId(h,out pid);if((int)pid==p.Id&&IsWindowVisible(h)){count++;if(mode=="focus"){ShowWindow(h,9);SetForegroundWindow(h);}else PostMessage(h,0x10,IntPtr.Zero,IntPtr.Zero);}return true;},IntPtr.Zero);Emit(new{ok=count>0,count=count});p.Dispose();return count>0?0:2;}
+ static int Window(string mode,string[] args){Process p=Process.GetProcessById(int.Parse(args[1]));Check(p,args[2],args[3]);int count=0;EnumWindows(delegate(IntPtr h,IntPtr arg){uint pid;GetWindowThreadProcessId(h,out pid);if((int)pid==p.Id&&IsWindowVisible(h)){count++;if(mode=="focus"){ShowWindow(h,9);SetForegroundWindow(h);}else PostMessage(h,0x10,IntPtr.Zero,IntPtr.Zero);}return true;},IntPtr.Zero);Emit(new{ok=count>0,count=count});p.Dispose();return count>0?0:2;}
 
  /// <summary>
  /// The strict UTF-8 decoders throw on invalid bytes instead of replacing them.
